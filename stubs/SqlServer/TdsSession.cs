@@ -35,10 +35,7 @@ namespace SqlServer
 		private const ushort DoneCount = 0x10;
 		private const ushort DoneAttention = 0x20;
 
-		private const byte TypeGuid = 0x24;
 		private const byte TypeIntN = 0x26;
-		private const byte TypeBitN = 0x68;
-		private const byte TypeFloatN = 0x6D;
 		private const byte TypeDateTimeN = 0x6F;
 		private const byte TypeNVarChar = 0xE7;
 
@@ -260,92 +257,37 @@ namespace SqlServer
 		}
 
 		/// <summary>
-		/// Reads one RPC parameter value with its TYPE_INFO.
+		/// Reads one RPC parameter value with its TYPE_INFO: the int, datetime and nvarchar values
+		/// SqlClient sends, and NULL.
 		/// </summary>
 		private static object ReadValue( byte[] message, ref int pos )
 		{
 			byte type = message[ pos++ ];
-			switch( type )
+			if( type == TypeIntN || type == TypeDateTimeN )
 			{
-				case TypeGuid:
-				case TypeIntN:
-				case TypeBitN:
-				case TypeFloatN:
-				case TypeDateTimeN:
-				{
-					int length = message[ pos + 1 ];
-					pos += 2;
-					object value = length == 0 ? null : FixedValue( type, message, pos, length );
-					pos += length;
-					return value;
-				}
-				case 0xE7:
-				case 0xEF:
-				case 0xA7:
-				case 0xAF:
-				case 0xA5:
-				case 0xAD:
-				{
-					ushort maxLength = BitConverter.ToUInt16( message, pos );
-					pos += 2 + ( type == 0xA5 || type == 0xAD ? 0 : 5 );
-					byte[] data;
-					if( maxLength == 0xFFFF )
-						data = ReadPlp( message, ref pos );
-					else
-					{
-						ushort length = BitConverter.ToUInt16( message, pos );
-						pos += 2;
-						data = length == 0xFFFF ? null : Slice( message, pos, length );
-						pos += data == null ? 0 : length;
-					}
-					return TextValue( type, data );
-				}
-				case 0x63:
-				case 0x23:
-				case 0x22:
-				{
-					pos += 4 + ( type == 0x22 ? 0 : 5 );
-					int length = BitConverter.ToInt32( message, pos );
-					pos += 4;
-					byte[] data = length < 0 ? null : Slice( message, pos, length );
-					pos += Math.Max( length, 0 );
-					return TextValue( type == 0x63 ? (byte)0xE7 : type == 0x23 ? (byte)0xA7 : (byte)0xA5, data );
-				}
+				int length = message[ pos + 1 ];
+				pos += 2 + length;
+				if( length == 0 )
+					return null;
+				if( type == TypeDateTimeN )
+					return BaseDate.AddDays( BitConverter.ToInt32( message, pos - 8 ) ).AddTicks( (long)Math.Round( BitConverter.ToUInt32( message, pos - 4 ) * 10000000.0 / 300 ) );
+				return length == 1 ? message[ pos - 1 ] : length == 2 ? BitConverter.ToInt16( message, pos - 2 ) : length == 4 ? BitConverter.ToInt32( message, pos - 4 ) : (object)BitConverter.ToInt64( message, pos - 8 );
 			}
-			throw new NotSupportedException( string.Format( "Parameter type 0x{0:X2} is not supported by the stand-in.", type ) );
-		}
-
-		/// <summary>
-		/// Decodes a value of a nullable fixed-length type.
-		/// </summary>
-		private static object FixedValue( byte type, byte[] data, int pos, int length )
-		{
-			switch( type )
+			if( type != TypeNVarChar )
+				throw new NotSupportedException( string.Format( "Parameter type 0x{0:X2} is not supported by the stand-in.", type ) );
+			ushort maxLength = BitConverter.ToUInt16( message, pos );
+			pos += 2 + Collation.Length;
+			byte[] data;
+			if( maxLength == 0xFFFF )
+				data = ReadPlp( message, ref pos );
+			else
 			{
-				case TypeGuid:
-					return new Guid( Slice( data, pos, 16 ) ).ToString();
-				case TypeBitN:
-					return data[ pos ] != 0 ? 1 : 0;
-				case TypeFloatN:
-					return length == 4 ? BitConverter.ToSingle( data, pos ) : BitConverter.ToDouble( data, pos );
-				case TypeDateTimeN:
-					return length == 4
-						? BaseDate.AddDays( BitConverter.ToUInt16( data, pos ) ).AddMinutes( BitConverter.ToUInt16( data, pos + 2 ) )
-						: BaseDate.AddDays( BitConverter.ToInt32( data, pos ) ).AddTicks( (long)Math.Round( BitConverter.ToUInt32( data, pos + 4 ) * 10000000.0 / 300 ) );
+				ushort length = BitConverter.ToUInt16( message, pos );
+				pos += 2;
+				data = length == 0xFFFF ? null : Slice( message, pos, length );
+				pos += data == null ? 0 : length;
 			}
-			return length == 1 ? data[ pos ] : length == 2 ? BitConverter.ToInt16( data, pos ) : length == 4 ? BitConverter.ToInt32( data, pos ) : (object)BitConverter.ToInt64( data, pos );
-		}
-
-		/// <summary>
-		/// Decodes a character or binary value.
-		/// </summary>
-		private static object TextValue( byte type, byte[] data )
-		{
-			if( data == null )
-				return null;
-			if( type == 0xA5 || type == 0xAD )
-				return data;
-			return ( type == 0xE7 || type == 0xEF ? Encoding.Unicode : Encoding.UTF8 ).GetString( data );
+			return data == null ? null : Encoding.Unicode.GetString( data );
 		}
 
 		/// <summary>
@@ -404,7 +346,7 @@ namespace SqlServer
 		}
 
 		/// <summary>
-		/// Writes COLMETADATA and the rows: int as INTN 4, bigint and untyped integers as INTN 8,
+		/// Writes COLMETADATA and the rows, typed from the declared column types: int as INTN 4,
 		/// datetime as DATETIMN 8, the rest as NVARCHAR.
 		/// </summary>
 		private static void WriteSet( BinaryWriter writer, SqlResultSet set )
@@ -416,10 +358,7 @@ namespace SqlServer
 			for( int i = 0; i < count; i++ )
 			{
 				string type = set.Types[ i ];
-				kinds[ i ] = type == "bigint" || type.Length == 0 && set.Rows.Count > 0 && set.Rows.TrueForAll( delegate( object[] row ) { return row[ i ] is long || row[ i ] is DBNull; } ) ? (byte)8
-					: type.StartsWith( "int" ) || type == "smallint" || type == "tinyint" ? (byte)4
-					: type.StartsWith( "datetime" ) || type == "date" ? TypeDateTimeN
-					: TypeNVarChar;
+				kinds[ i ] = type.StartsWith( "int" ) ? TypeIntN : type.StartsWith( "datetime" ) ? TypeDateTimeN : TypeNVarChar;
 				writer.Write( 0 );
 				writer.Write( (ushort)0x0001 );
 				if( kinds[ i ] == TypeNVarChar )
@@ -430,8 +369,8 @@ namespace SqlServer
 				}
 				else
 				{
-					writer.Write( kinds[ i ] == TypeDateTimeN ? TypeDateTimeN : TypeIntN );
-					writer.Write( kinds[ i ] == TypeDateTimeN ? (byte)8 : kinds[ i ] );
+					writer.Write( kinds[ i ] );
+					writer.Write( kinds[ i ] == TypeDateTimeN ? (byte)8 : (byte)4 );
 				}
 				WriteBVarChar( writer, set.Names[ i ] );
 			}
@@ -465,15 +404,10 @@ namespace SqlServer
 						writer.Write( days );
 						writer.Write( (uint)ticks );
 					}
-					else if( kinds[ i ] == 4 )
+					else
 					{
 						writer.Write( (byte)4 );
 						writer.Write( Convert.ToInt32( value, CultureInfo.InvariantCulture ) );
-					}
-					else
-					{
-						writer.Write( (byte)8 );
-						writer.Write( Convert.ToInt64( value, CultureInfo.InvariantCulture ) );
 					}
 				}
 			}
