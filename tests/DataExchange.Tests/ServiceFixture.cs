@@ -85,7 +85,15 @@ namespace DataExchange.Tests
 		/// </summary>
 		public static DataTable Sql( string sql, params object[] namesAndValues )
 		{
-			using( SqlConnection connection = new SqlConnection( ConfigurationManager.ConnectionStrings[ "Connection_Default" ].ConnectionString ) )
+			return SqlOn( ConfigurationManager.ConnectionStrings[ "Connection_Default" ].ConnectionString, sql, namesAndValues );
+		}
+
+		/// <summary>
+		/// Runs SQL on the given connection with name/value parameter pairs and returns its first result table.
+		/// </summary>
+		public static DataTable SqlOn( string connectionString, string sql, params object[] namesAndValues )
+		{
+			using( SqlConnection connection = new SqlConnection( connectionString ) )
 			using( SqlCommand command = new SqlCommand( sql, connection ) )
 			{
 				for( int i = 0; i < namesAndValues.Length; i += 2 )

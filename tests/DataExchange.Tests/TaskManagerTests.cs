@@ -117,12 +117,14 @@ namespace DataExchange.Tests
 		{
 			ServiceFixture.AddTask( 501, "TaskCode", "TC", "DestProvider", 1, "EventTable", "Orders,Lines", "SchemaFile", "task.xsl" );
 			ITask task = manager.GetTask( 501 );
-			IDataDescription generated = null;
-			DataDescriptionGeneratedEventHandler handler = delegate( object sender, DataDescriptionGeneratedEventArgs e ) { generated = e.DataDescription; };
+			DataDescriptionGeneratedEventArgs generated = null;
+			DataDescriptionGeneratedEventHandler handler = delegate( object sender, DataDescriptionGeneratedEventArgs e ) { generated = e; };
 			manager.DataDescriptionGenerated += handler;
 			IDataDescription description = manager.GenerateDataDescription( task, false, new Hashtable { { "Caller", "yes" } } );
 			manager.DataDescriptionGenerated -= handler;
-			Assert.Same( description, generated );
+			Assert.Same( description, generated.DataDescription );
+			Assert.Same( task, generated.Task );
+			Assert.False( generated.FullSynchronization );
 			Assert.Equal( "Connection_BOS", SettingsParser.GetSetting( description.ProviderInfo, "ConnectionNameTarget" ) );
 			Assert.Equal( "Orders,Lines", SettingsParser.GetSetting( description.DataInfo, "EventTable" ) );
 			Assert.Equal( "CustomChangesDataProvider", SettingsParser.GetSetting( description.DataInfo, "SourceDataProviderID" ) );
