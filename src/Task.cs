@@ -584,7 +584,7 @@ namespace DataExchange.Tasks
 					// kept so the second processing attempt is not lost.
 					if( ! ( StatusID == TaskStatus.P_InProcess && taskInitializationMode != 0 ) )
 					{
-						taskRow["TaskStatusID"] = (int)TaskStatus.None;
+						taskRow["TaskStatusID"] = (int)TaskStatus.Waited;
 						retVal = SaveTask();
 					}
 				}

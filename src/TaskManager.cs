@@ -424,12 +424,12 @@ namespace DataExchange.Tasks
                     try
                     {
                         // A schedule with no tasks, or one raised while there is no service or the
-                        // service is silent, ends the background run at once. statusResult stays
+                        // service is silent, leaves the loop at once. statusResult stays
                         // null, so nothing is stored for this guid.
                         if (schedule.Tasks == null || schedule.Tasks.Length <= 0 || service == null
                             || service.IsSilentMode)
                         {
-                            return;
+                            break;
                         }
                         cancelStart = false;
                         // Import current schedule (using synchronization object, hence it's put in the queue)
@@ -1547,12 +1547,10 @@ namespace DataExchange.Tasks
                 try
                 {
                     // Every condition must hold: there is room under the running limit (0 means
-                    // unlimited), the task is not running, its source site is connected, no
+                    // unlimited), its source site is connected, no
                     // schedule owns it (unless the call comes from that schedule), and its
-                    // configuration list is enabled. IsTaskInProcess takes the same lock again on
-                    // this thread.
+                    // configuration list is enabled.
                     if ((this.m_maxRunningTasksCount == 0 || this.m_maxRunningTasksCount > this.RunningTaskCount)
-                        && !this.IsTaskInProcess(task, false) 
                         && this.DataExchangeService.GetSiteIdentifierByCode(task.SiteCode) != Guid.Empty // we should be connected to the source site
                         && (schedule || this.m_currentTaskSchedule == null
                         || !this.m_currentTaskSchedule.ExclusiveExecutionMode && !Array.Exists<int>(this.m_currentTaskSchedule.Tasks, delegate(int elem) { return elem == task.TaskID; }))

@@ -31,7 +31,7 @@ namespace DataExchange.Service
 			Guid id = Guid.NewGuid();
 			ManualResetEvent stopped = new ManualResetEvent( false );
 			lock( sessions )
-				sessions.Add( id, new KeyValuePair<IDataDescription, ManualResetEvent>( dataDescription, stopped ) );
+				sessions.Add( id, Tuple.Create( dataDescription, stopped, finished ) );
 			ThreadPool.QueueUserWorkItem( delegate( object state )
 			{
 				if( DataDescription.IsFullSynchroPackage( dataDescription ) )
@@ -48,24 +48,32 @@ namespace DataExchange.Service
 				if( !int.TryParse( SettingsParser.GetSetting( dataDescription.AdditionalInfo, "ExchangeDuration" ), out duration ) )
 					duration = SettingsParser.GetAppSetting( "DEExchangeDuration", 0 );
 				stopped.WaitOne( duration );
+				bool running;
 				lock( sessions )
-					sessions.Remove( id );
-				finished( id, new SessionState( dataDescription, true ) );
+					running = sessions.Remove( id );
+				// A stopped session has already called back.
+				if( running )
+					finished( id, new SessionState( dataDescription, true ) );
 			} );
 			return id;
 		}
 
 		/// <summary>
-		/// Stops a running session: it ends with TransportingJobExceptionParam set.
+		/// Stops a running session: it ends with TransportingJobExceptionParam set, calling back
+		/// on the caller's thread before this returns.
 		/// </summary>
 		public void StopClientDataExchange( Guid sessionId )
 		{
+			Tuple<IDataDescription, ManualResetEvent, ExchangeFinishedDelegate> session;
 			lock( sessions )
-				if( sessions.ContainsKey( sessionId ) )
-				{
-					sessions[ sessionId ].Key.Properties[ "TransportingJobExceptionParam" ] = new OperationCanceledException( "The data exchange session was stopped." );
-					sessions[ sessionId ].Value.Set();
-				}
+			{
+				if( !sessions.TryGetValue( sessionId, out session ) )
+					return;
+				sessions.Remove( sessionId );
+			}
+			session.Item1.Properties[ "TransportingJobExceptionParam" ] = new OperationCanceledException( "The data exchange session was stopped." );
+			session.Item2.Set();
+			session.Item3( sessionId, new SessionState( session.Item1, true ) );
 		}
 
 		/// <summary>
@@ -76,7 +84,7 @@ namespace DataExchange.Service
 			return dataDescription;
 		}
 
-		private readonly Dictionary<Guid, KeyValuePair<IDataDescription, ManualResetEvent>> sessions = new Dictionary<Guid, KeyValuePair<IDataDescription, ManualResetEvent>>();
+		private readonly Dictionary<Guid, Tuple<IDataDescription, ManualResetEvent, ExchangeFinishedDelegate>> sessions = new Dictionary<Guid, Tuple<IDataDescription, ManualResetEvent, ExchangeFinishedDelegate>>();
 
 		/// <summary>
 		/// The transport of the stand-in.

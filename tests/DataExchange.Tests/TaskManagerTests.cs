@@ -113,6 +113,24 @@ namespace DataExchange.Tests
 		}
 
 		[Fact]
+		public void DoTask_WithAbortOptionStopsRunningSessionAndStartsNewOne()
+		{
+			ServiceFixture.AddTask( 402 );
+			List<string> events = new List<string>();
+			manager.TaskStarted += delegate( object sender, TaskInformationEventArgs e ) { if( e.Task.TaskID == 402 ) lock( events ) events.Add( "started" ); };
+			manager.TaskFinished += delegate( object sender, TaskInformationEventArgs e ) { if( e.Task.TaskID == 402 ) lock( events ) events.Add( "finished" ); };
+			ITask task = manager.GetTask( 402 );
+			task.AdditionalInfo = Settings( "ExchangeDuration", "8000" );
+			manager.DoTask( task );
+			Assert.True( ServiceFixture.WaitFor( delegate() { return manager.IsTaskInProcess( 402, false ); } ) );
+			task.AdditionalInfo = Settings( "ExchangeDuration", "300" );
+			manager.DoTask( 402, false, true );
+			Assert.True( ServiceFixture.WaitFor( delegate() { lock( events ) return events.Count == 4; }, 6000 ) );
+			Assert.Equal( new string[] { "started", "finished", "started", "finished" }, events.ToArray() );
+			Assert.Equal( (int)TaskStatus.Completed, ServiceFixture.Row( 402 )[ "TaskStatusID" ] );
+		}
+
+		[Fact]
 		public void GenerateDataDescription_WritesTaskSettingsAndCallerParameters()
 		{
 			ServiceFixture.AddTask( 501, "TaskCode", "TC", "DestProvider", 1, "EventTable", "Orders,Lines", "SchemaFile", "task.xsl" );
@@ -164,6 +182,13 @@ namespace DataExchange.Tests
 			Assert.True( ServiceFixture.WaitFor( delegate() { return ( status = manager.GetTaskScheduleStatus( guid ) ) != null && status.Count > 0; }, 30000 ) );
 			Assert.Equal( TaskStatus.Completed, status[ 601 ] );
 			Assert.Null( manager.CurrentTaskSchedule );
+		}
+
+		[Fact]
+		public void RunTaskSchedule_WithNoTasksLeavesNoStatus()
+		{
+			Guid guid = manager.RunTaskSchedule( new TaskSchedule( new int[0], false, false, false, false, null ) );
+			Assert.True( ServiceFixture.WaitFor( delegate() { return manager.GetTaskScheduleStatus( guid ) == null; }, 5000 ) );
 		}
 
 		[Fact]

@@ -28,7 +28,7 @@ namespace DataExchange.Tests
 			ServiceFixture.AddTask( 1001, "FullSynchroFirstTime", 1 );
 			ITask task = manager.GetTask( 1001 );
 			Assert.True( task.MarkTaskAsWaited() );
-			Assert.Equal( (int)TaskStatus.None, ServiceFixture.Row( 1001 )[ "TaskStatusID" ] );
+			Assert.Equal( (int)TaskStatus.Waited, ServiceFixture.Row( 1001 )[ "TaskStatusID" ] );
 			Assert.True( task.MarkTaskAsStarted() );
 			DataRow row = ServiceFixture.Row( 1001 );
 			Assert.Equal( (int)TaskStatus.Process, row[ "TaskStatusID" ] );
