@@ -1017,8 +1017,8 @@ namespace DataExchange.Tasks
 				catch( Exception error )
 				{
                     string message = "Cannot refresh task!";
-                    taskManager.DataExchangeLogger.LogError(this, message, TaskID.ToString());
-                    taskManager.DataExchangeLogger.LogException(this, error, TaskID.ToString());				
+                    taskManager.DataExchangeLogger.LogError(this, message, taskID.ToString());
+                    taskManager.DataExchangeLogger.LogException(this, error, taskID.ToString());				
 				}
 			}
 

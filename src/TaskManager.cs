@@ -413,7 +413,8 @@ namespace DataExchange.Tasks
                 DateTime dtStart = DateTime.UtcNow;
                 // The value of timeout is counted from dtStart and only limits how long failed
                 // starts are retried. It does not limit how long the started tasks may run.
-                service.DataExchangeLogger.LogInformation(this, string.Format("Task schedule [{0}] has been started at [{1}] UTC with timeout value [{2}] seconds", newRunGuid, dtStart, timeout));
+                if (service != null)
+                    service.DataExchangeLogger.LogInformation(this, string.Format("Task schedule [{0}] has been started at [{1}] UTC with timeout value [{2}] seconds", newRunGuid, dtStart, timeout));
 
                 bool toRestart = true;
                 bool cancelStart = false;
@@ -671,7 +672,8 @@ namespace DataExchange.Tasks
                 }
                 else
                 {
-                    service.DataExchangeLogger.LogInformation(this, string.Format("Task schedule [{0}] finished with no result", newRunGuid));
+                    if (service != null)
+                        service.DataExchangeLogger.LogInformation(this, string.Format("Task schedule [{0}] finished with no result", newRunGuid));
                     lock (this.syncObjTaskScheduleStatus)
                     {
                         // Saving the recent schedule status
@@ -754,7 +756,8 @@ namespace DataExchange.Tasks
                             {
                                 IDataExchangeService service = this.DataExchangeService;
                                 
-                                service.DataExchangeLogger.LogInformation(
+                                if (service != null)
+                                    service.DataExchangeLogger.LogInformation(
                                                     this,
                                                     string.Format(
                                                             "Current task schedule [{0}] is being aborted",
@@ -796,7 +799,8 @@ namespace DataExchange.Tasks
                                 {
                                     // ... And stop them
                                     foreach (Guid sessionId in stopList)
-                                        service.ExchangeManager.StopClientDataExchange(sessionId);
+                                        try { service.ExchangeManager.StopClientDataExchange(sessionId); }
+                                        catch (Exception e) { service.DataExchangeLogger.LogException(this, e); }
                                 }
                             }
                         }
