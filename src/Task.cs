@@ -928,12 +928,12 @@ namespace DataExchange.Tasks
 
 			lock ( syncObjRow )
 			{
-				IDataExchangeService taskManager = DataExchangeService;
-				if( null != taskManager && ! taskManager.IsSilentMode )
+				IDataExchangeService dataExchangeService = DataExchangeService;
+				if( null != dataExchangeService && ! dataExchangeService.IsSilentMode )
 				{
 					try
 					{
-						using (SqlConnection connection = taskManager.ExternalService.GetSqlConnectionByName(null))
+						using (SqlConnection connection = dataExchangeService.ExternalService.GetSqlConnectionByName(null))
                         {
                             using (SqlCommand command = new SqlCommand())
                             {
@@ -953,7 +953,7 @@ namespace DataExchange.Tasks
                                 SqlParameter prm = new SqlParameter(IdFieldName, taskRow[IdFieldName]);
                                 command.Parameters.Add(prm);
                                 command.CommandType = CommandType.Text;
-                                command.CommandText = taskManager.PrepareSqlScript(string.Format(commandFormat, updateParams, IdFieldName), null);
+                                command.CommandText = dataExchangeService.PrepareSqlScript(string.Format(commandFormat, updateParams, IdFieldName), null);
                                 command.ExecuteNonQuery();
                                 retVal = true;
                             }
@@ -962,8 +962,8 @@ namespace DataExchange.Tasks
 					catch( Exception error )
 					{
 						string message = "Cannot save task to database!";
-						taskManager.DataExchangeLogger.LogError(this, message, TaskID.ToString());
-						taskManager.DataExchangeLogger.LogException(this, error, TaskID.ToString());
+						dataExchangeService.DataExchangeLogger.LogError(this, message, TaskID.ToString());
+						dataExchangeService.DataExchangeLogger.LogException(this, error, TaskID.ToString());
 					}
 				}		
 			}
@@ -980,12 +980,12 @@ namespace DataExchange.Tasks
 		{
 			bool retVal = false;
 
-			IDataExchangeService taskManager = DataExchangeService;
-			if( null != taskManager )
+			IDataExchangeService dataExchangeService = DataExchangeService;
+			if( null != dataExchangeService )
 			{
 				try
 				{
-					using (SqlConnection connection = taskManager.ExternalService.GetSqlConnectionByName(null))
+					using (SqlConnection connection = dataExchangeService.ExternalService.GetSqlConnectionByName(null))
                     {
                         using (SqlCommand command = new SqlCommand())
                         {
@@ -999,7 +999,7 @@ namespace DataExchange.Tasks
                             SqlParameter prm = new SqlParameter(IdFieldName, taskID);
                             command.Parameters.Add(prm);
                             command.CommandType = CommandType.Text;
-                            command.CommandText = taskManager.PrepareSqlScript(string.Format(commandFormat, IdFieldName), null);
+                            command.CommandText = dataExchangeService.PrepareSqlScript(string.Format(commandFormat, IdFieldName), null);
                             DataSet tasksSet = new DataSet();
                             SqlDataAdapter adapter = new SqlDataAdapter(command);
                             adapter.Fill(tasksSet);
@@ -1017,8 +1017,8 @@ namespace DataExchange.Tasks
 				catch( Exception error )
 				{
                     string message = "Cannot refresh task!";
-                    taskManager.DataExchangeLogger.LogError(this, message, taskID.ToString());
-                    taskManager.DataExchangeLogger.LogException(this, error, taskID.ToString());				
+                    dataExchangeService.DataExchangeLogger.LogError(this, message, taskID.ToString());
+                    dataExchangeService.DataExchangeLogger.LogException(this, error, taskID.ToString());				
 				}
 			}
 
