@@ -741,7 +741,7 @@ namespace DataExchange.Tasks
         {
             // The abort runs in the background, so the method returns before any session has
             // stopped. If the lock cannot be taken within the timeout, nothing is aborted.
-            AsyncMethod schedreader = delegate()
+            AsyncMethod scheduleAborter = delegate()
             {
                 Guid scheduleGuid = Guid.Empty;
                 // Get synchronization object
@@ -830,7 +830,7 @@ namespace DataExchange.Tasks
                 }
             };       
             // Start new thread
-            schedreader.BeginInvoke(null, null);
+            scheduleAborter.BeginInvoke(null, null);
         }
 
         /// <summary>
