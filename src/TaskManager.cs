@@ -131,14 +131,13 @@ namespace DataExchange.Tasks
         {
             get
             {
-                ITask[] processList, result;
+                ITask[] result;
                 lock (this.TaskSyncObj)
                 {
                     // The result is a snapshot of the sessions running at the moment of the call,
                     // with one entry per session.
-                    processList = new ITask[processedSessions.Values.Count];
-                    processedSessions.Values.CopyTo(processList, 0);
-                    result = processList;
+                    result = new ITask[processedSessions.Values.Count];
+                    processedSessions.Values.CopyTo(result, 0);
                 }
                 return result;
             }
@@ -1333,7 +1332,7 @@ namespace DataExchange.Tasks
         protected TaskManager()
         {
             // Retrieve constants from the configuration
-            this.m_DETaskScheduleResultLifetime = SettingsParser.GetAppSetting<int>("DETaskScheduleResultLifetime", 10800);
+            this.m_DETaskScheduleResultLifetime = SettingsParser.GetAppSetting<int>("DETaskScheduleResultLifetime", this.m_DETaskScheduleResultLifetime);
             // Each setting falls back to the field initialiser when it is absent. The run timeout
             // is in seconds and the lock timeout in milliseconds, so 300 means five minutes and
             // 10000 means ten seconds.
