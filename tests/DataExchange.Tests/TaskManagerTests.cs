@@ -11,7 +11,7 @@ using Xunit;
 namespace DataExchange.Tests
 {
 	/// <summary>
-	/// The jobs of TaskManager, and the rules they rest on.
+	/// What TaskManager does, and the rules it rests on.
 	/// </summary>
 	[Collection( "TaskManager" )]
 	public class TaskManagerTests

@@ -10,7 +10,7 @@ using Xunit;
 namespace DataExchange.Tests
 {
 	/// <summary>
-	/// The jobs of a task reached through ITask, and the rules they rest on.
+	/// What a task does through ITask, and the rules it rests on.
 	/// </summary>
 	[Collection( "TaskManager" )]
 	public class TaskTests
